@@ -31,7 +31,7 @@ namespace APIClientLibrary
         public async Task<string> GetAsync(string url)
         {
             // Disposed after the call, so the response body must be read inside this block.
-            using (var client = new HttpClient(new SigningMessageHandler(new HttpClientHandler())))
+            using (var client = new HttpClient(new SigningMessageHandler(new HttpClientHandler(), SigningKey)))
             {
                 SetupHttpClient(client);
                 var response = await client.GetAsync(url).ConfigureAwait(false);
@@ -49,7 +49,7 @@ namespace APIClientLibrary
 
         public async Task<string> PutAsync(string url, string body)
         {
-            using (var client = new HttpClient(new SigningMessageHandler(new HttpClientHandler())))
+            using (var client = new HttpClient(new SigningMessageHandler(new HttpClientHandler(), SigningKey)))
             {
                 SetupHttpClient(client);
                 var content = new StringContent(body, Encoding.UTF8, "application/json");
@@ -67,7 +67,7 @@ namespace APIClientLibrary
 
         public async Task<string> PostAsync(string url, string body)
         {
-            using (var client = new HttpClient(new SigningMessageHandler(new HttpClientHandler())))
+            using (var client = new HttpClient(new SigningMessageHandler(new HttpClientHandler(), SigningKey)))
             {
                 SetupHttpClient(client);
                 var content = new StringContent(body, Encoding.UTF8, "application/json");
@@ -85,7 +85,7 @@ namespace APIClientLibrary
 
         public async Task<string> DeleteAsync(string url)
         {
-            using (var client = new HttpClient(new SigningMessageHandler(new HttpClientHandler())))
+            using (var client = new HttpClient(new SigningMessageHandler(new HttpClientHandler(), SigningKey)))
             {
                 SetupHttpClient(client);
                 var response = await client.DeleteAsync(url).ConfigureAwait(false);
