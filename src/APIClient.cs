@@ -23,9 +23,7 @@ namespace APIClientLibrary
 
         public string Get(string url)
         {
-            // Blocks on the async call; errors arrive wrapped in an AggregateException rather than
-            // as APIClientException.
-            return GetAsync(url).Result;
+            return GetAsync(url).GetAwaiter().GetResult();
         }
 
         public async Task<string> GetAsync(string url)
@@ -44,7 +42,7 @@ namespace APIClientLibrary
 
         public string Put(string url, string body)
         {
-            return PutAsync(url, body).Result;
+            return PutAsync(url, body).GetAwaiter().GetResult();
         }
 
         public async Task<string> PutAsync(string url, string body)
@@ -62,7 +60,7 @@ namespace APIClientLibrary
 
         public string Post(string url, string body)
         {
-            return PostAsync(url, body).Result;
+            return PostAsync(url, body).GetAwaiter().GetResult();
         }
 
         public async Task<string> PostAsync(string url, string body)
@@ -80,7 +78,7 @@ namespace APIClientLibrary
 
         public string Delete(string url)
         {
-            return DeleteAsync(url).Result;
+            return DeleteAsync(url).GetAwaiter().GetResult();
         }
 
         public async Task<string> DeleteAsync(string url)

@@ -91,5 +91,14 @@ namespace APIClientLibrary.Tests
             var error = await Assert.ThrowsAsync<APIClientException>(() => NewClient().GetAsync("items/9"));
             Assert.Equal((status, message), (error.StatusCode, error.Message));
         }
+
+        [Fact]
+        public void SyncCallRaisesAPIClientException()
+        {
+            server.Status = 404;
+            server.ResponseBody = "{\"Message\":\"No such item\"}";
+            var error = Assert.Throws<APIClientException>(() => NewClient().Get("items/9"));
+            Assert.Equal((HttpStatusCode.NotFound, "No such item"), (error.StatusCode, error.Message));
+        }
     }
 }
