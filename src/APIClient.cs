@@ -35,8 +35,8 @@ namespace APIClientLibrary
                 var response = await client.GetAsync(url).ConfigureAwait(false);
                 // Must run before the body is read, because it throws on a failed status.
                 await CheckValidResponse(response).ConfigureAwait(false);
-                var type = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                return type;
+                var responseBody = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                return responseBody;
             }
         }
 
@@ -53,8 +53,8 @@ namespace APIClientLibrary
                 var content = new StringContent(body, Encoding.UTF8, "application/json");
                 var response = await client.PutAsync(url, content).ConfigureAwait(false);
                 await CheckValidResponse(response).ConfigureAwait(false);
-                var type = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                return type;
+                var responseBody = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                return responseBody;
             }
         }
 
@@ -71,8 +71,8 @@ namespace APIClientLibrary
                 var content = new StringContent(body, Encoding.UTF8, "application/json");
                 var response = await client.PostAsync(url, content).ConfigureAwait(false);
                 await CheckValidResponse(response).ConfigureAwait(false);
-                var type = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                return type;
+                var responseBody = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                return responseBody;
             }
         }
 
@@ -88,8 +88,8 @@ namespace APIClientLibrary
                 SetupHttpClient(client);
                 var response = await client.DeleteAsync(url).ConfigureAwait(false);
                 await CheckValidResponse(response).ConfigureAwait(false);
-                var type = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                return type;
+                var responseBody = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                return responseBody;
             }
         }
 
